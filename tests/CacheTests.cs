@@ -16,8 +16,12 @@ public class CacheTests
 
     private static async Task<bool> Eventually(Func<Task<bool>> check)
     {
-        for (var i = 0; i < 50 && !await check(); i++) await Task.Delay(100);
-        return await check();
+        for (var i = 0; i < 50; i++)
+        {
+            if (await check()) return true;
+            await Task.Delay(100);
+        }
+        return false;
     }
 
     // The cache puts a format segment after the prefix.
