@@ -78,14 +78,14 @@ public static class ServiceCollectionExtensions
             .WithOptions(options =>
             {
                 options.BackplaneChannelPrefix = cacheOptions.BackplaneChannelName;
-                // With defaults, entries last 5 minutes, and a factory gets 4 minutes before the
+                // With defaults, entries stay fresh 5 minutes, and a factory gets 4 minutes before the
                 // soft timeout and 1 hour before the hard one.
                 options.DefaultEntryOptions = new ZiggyCreatures.Caching.Fusion.FusionCacheEntryOptions
                 {
                     Duration = TimeSpan.FromMinutes(cacheOptions.DefaultExpirationMinutes),
                     FactorySoftTimeout = TimeSpan.FromMinutes(cacheOptions.SoftTimeoutMinutes),
                     FactoryHardTimeout = TimeSpan.FromHours(cacheOptions.HardTimeoutHours),
-                    IsFailSafeEnabled = false,
+                    IsFailSafeEnabled = true,
                     AllowBackgroundDistributedCacheOperations = true
                 };
                 options.EnableAutoRecovery = true;

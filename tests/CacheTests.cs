@@ -74,10 +74,10 @@ public class CacheTests
     }
 
     [Fact]
-    public void CacheSectionSetsDefaultEntryOptionsAndMissingSectionGivesDefaults()
+    public async Task CacheSectionSetsDefaultEntryOptionsAndMissingSectionGivesDefaults()
     {
-        using var set = Build("--ValkeyClient:Cache:DefaultExpirationMinutes=7",
-            "--ValkeyClient:Cache:SoftTimeoutMinutes=2", "--ValkeyClient:Cache:HardTimeoutHours=3");
+        using var set = Build("--ValkeyClient:Cache:DefaultExpirationMinutes=0",
+            "--ValkeyClient:Cache:SoftTimeoutMinutes=0", "--ValkeyClient:Cache:HardTimeoutHours=3");
         using var unset = Build();
         static (double, double, double) Times(ServiceProvider sp)
         {
@@ -85,9 +85,12 @@ public class CacheTests
             return (e.Duration.TotalMinutes, e.FactorySoftTimeout.TotalMinutes, e.FactoryHardTimeout.TotalHours);
         }
 
-        Assert.Equal(7, set.GetRequiredService<IOptions<CacheOptions>>().Value.DefaultExpirationMinutes);
-        Assert.Equal((7d, 2d, 3d), Times(set));
+        Assert.Equal(0, set.GetRequiredService<IOptions<CacheOptions>>().Value.DefaultExpirationMinutes);
+        Assert.Equal((0d, 0d, 3d), Times(set));
         Assert.Equal((5d, 4d, 1d), Times(unset));
+        var key = Guid.NewGuid().ToString();
+        await Get(set, key, "old");
+        Assert.Equal("old", await Get(set, key, "new"));
     }
 
     [Fact]
