@@ -1,6 +1,8 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Caching.StackExchangeRedis;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using StackExchange.Redis;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -8,6 +10,7 @@ using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 using Elladex.Valkey;
 using ZiggyCreatures.Caching.Fusion;
+using ZiggyCreatures.Caching.Fusion.Backplane;
 using ZiggyCreatures.Caching.Fusion.Backplane.StackExchangeRedis;
 
 namespace Elladex.Cache;
@@ -61,7 +64,7 @@ public static class ServiceCollectionExtensions
 
         if (cacheOptions.EnableBackplane)
         {
-            services.AddSingleton<ZiggyCreatures.Caching.Fusion.Backplane.IFusionCacheBackplane>(sp =>
+            services.AddSingleton<IFusionCacheBackplane>(sp =>
             {
                 // Reuses the shared multiplexer from the container rather than opening another
                 // connection.
@@ -70,7 +73,7 @@ public static class ServiceCollectionExtensions
                 {
                     ConnectionMultiplexerFactory = () => Task.FromResult(multiplexer)
                 };
-                return new RedisBackplane(Microsoft.Extensions.Options.Options.Create(options), sp.GetService<Microsoft.Extensions.Logging.ILogger<ZiggyCreatures.Caching.Fusion.Backplane.StackExchangeRedis.RedisBackplane>>());
+                return new RedisBackplane(Options.Create(options), sp.GetService<ILogger<RedisBackplane>>());
             });
         }
 
@@ -80,7 +83,7 @@ public static class ServiceCollectionExtensions
                 options.BackplaneChannelPrefix = cacheOptions.BackplaneChannelName;
                 // With defaults, entries stay fresh 5 minutes, and a factory gets 4 minutes before the
                 // soft timeout and 1 hour before the hard one.
-                options.DefaultEntryOptions = new ZiggyCreatures.Caching.Fusion.FusionCacheEntryOptions
+                options.DefaultEntryOptions = new FusionCacheEntryOptions
                 {
                     Duration = TimeSpan.FromMinutes(cacheOptions.DefaultExpirationMinutes),
                     FactorySoftTimeout = TimeSpan.FromMinutes(cacheOptions.SoftTimeoutMinutes),
@@ -99,7 +102,7 @@ public static class ServiceCollectionExtensions
                     InstanceName = cacheOptions.InstanceName
                 };
                 // Store keys are prefixed with InstanceName, "Elladex:" by default.
-                return new RedisCache(Microsoft.Extensions.Options.Options.Create(options));
+                return new RedisCache(Options.Create(options));
             })
             .WithSystemTextJsonSerializer(DefaultSerializerOptions)
             .AsHybridCache();
